@@ -11,7 +11,7 @@ namespace CyveVik
     /// </summary>
     class FTPExample
     {
-        // Unix-style LIST line: type, size, name (may hold spaces; not "." or "..")
+        // Unix-style LIST line: type, size, name (with spaces; not "." or "..")
         private static readonly Regex m_regListLine = new Regex(@"^([-dl])\S*\s+\d+\s+\S+\s+\S+\s+(\d+)\s+\S+\s+\S+\s+\S+ (?!\.\.?$)(.+)$");
 
         public volatile bool bStop;
@@ -83,7 +83,7 @@ namespace CyveVik
                 FtpFilesInfo clsFilesInfo = new FtpFilesInfo();
                 if (bIsDirectory)
                 {
-                    //目录本身 (strPath empty) comes first
+                    //目录本身 (empty strPath) first
                     clsFilesInfo.Add(new FtpFileInfo { bIsDirectory = true });
                 }
                 if (bUpload)
@@ -94,10 +94,14 @@ namespace CyveVik
                         clsFilesInfo.Add(new FtpFileInfo { strPath = Path.GetRelativePath(strLocal, strFile), bIsDirectory = bFolder, lFileSize = bFolder ? 0 : new FileInfo(strFile).Length });
                     }
                 }
+                else if (bIsDirectory)
+                {
+                    GetDirectoryFullList(strUrl, clsUserInfo, ref clsFilesInfo);
+                }
                 else
                 {
                     //大小取自LIST: some servers refuse SIZE in ASCII mode
-                    ListDirectory(bIsDirectory ? strUrl.TrimEnd('/') + "/" : strUrl, bIsDirectory ? string.Empty : null, clsUserInfo, clsFilesInfo);
+                    ListDirectory(strUrl, null, clsUserInfo, clsFilesInfo);
                 }
                 foreach (FtpFileInfo clsFileInfo in clsFilesInfo.FindAll(c => !c.bIsDirectory))
                 {
@@ -122,7 +126,7 @@ namespace CyveVik
                     }
                     else if (CheckFolder(strFileUrl, clsUserInfo) == LANNEVELEnumFolderState.OTHER_ERROR)
                     {
-                        throw new Exception("创建目录失败 (cannot make the remote folder): " + strFileUrl);
+                        throw new Exception("创建目录失败: " + strFileUrl);
                     }
                 }
                 clsFtpTransferProgress.nTransferStatus = FtpTransferProgress.TRANSFER_FINISHED;

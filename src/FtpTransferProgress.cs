@@ -18,7 +18,7 @@ namespace CyveVik
         public int nTotalFileCnt;
         public int nTransferedFilesCnt;
         public int nTransferStatus;
-        // The source path of the file in transfer.
+        // Source path of the current file.
         public string strCurrentFileName = string.Empty;
     }
 }

@@ -142,7 +142,7 @@ namespace CyveVik.Tests
         {
             Assert.Equal(TRANSFER_FAILED, Transfer(Url("missing"), Path.Combine(m_strLocal, "m"), false).nTransferStatus);
             Assert.NotNull(m_exTransfer);
-            // a remote file where the folder should be: the folder can't be made (OTHER_ERROR)
+            // a remote file where the folder should be: OTHER_ERROR
             string strLocal = Write(m_strLocal, "of/a", 30000);
             Write(m_strRoot, "isfile", 1);
             Assert.Equal(TRANSFER_FAILED, Transfer(Path.Combine(m_strLocal, "of"), Url("isfile"), true).nTransferStatus);
