@@ -30,7 +30,7 @@ namespace CyveVik
         /// <summary>
         /// 下载文件线程
         /// </summary>
-        public void DownLoadFlie(object objFtpParam)
+        public void DownLoadFile(object objFtpParam)
         {
             RunTransfer(objFtpParam, false, false);
         }

@@ -102,7 +102,7 @@ namespace CyveVik
             {
                 // Threads are foreground by default, so a running transfer keeps the process alive
                 // after the main thread ends.
-                Thread tdrFtpDownFile = new Thread(new ParameterizedThreadStart(m_clsFtpExample.DownLoadFlie));
+                Thread tdrFtpDownFile = new Thread(new ParameterizedThreadStart(m_clsFtpExample.DownLoadFile));
                 tdrFtpDownFile.Start(clsFtpParam);
             }
             catch (Exception ex)
