@@ -174,11 +174,10 @@ namespace CyveVik
                 // carry into this transfer.
                 m_clsFtpExample.bStop = false;
                 m_clsFtpExample.InitTransferProgress();
-                LANNEVELFtpUserInfo clsFtpUserInfo = new LANNEVELFtpUserInfo();
                 if (clsFtpParam.clsFileInfo.strSource.StartsWith("ftp://", StringComparison.OrdinalIgnoreCase))//下载
                 {
                     string strSource = clsFtpParam.clsFileInfo.strSource;
-                    clsFtpUserInfo = clsFtpParam.clsUserInfo;
+                    LANNEVELFtpUserInfo clsFtpUserInfo = clsFtpParam.clsUserInfo;
                     ParseServerFile(ref strSource, ref clsFtpUserInfo);
                     // Written back so the worker gets the address without credentials plus the
                     // parsed user and password; the caller's param object is changed as well.
@@ -199,7 +198,7 @@ namespace CyveVik
                 else if (clsFtpParam.clsFileInfo.strDest.StartsWith("ftp://", StringComparison.OrdinalIgnoreCase))//上传
                 {
                     string strDest = clsFtpParam.clsFileInfo.strDest;
-                    clsFtpUserInfo = clsFtpParam.clsUserInfo;
+                    LANNEVELFtpUserInfo clsFtpUserInfo = clsFtpParam.clsUserInfo;
                     ParseServerFile(ref strDest, ref clsFtpUserInfo);
                     clsFtpParam.clsFileInfo.strDest = strDest;
                     clsFtpParam.clsUserInfo = clsFtpUserInfo;
@@ -237,8 +236,7 @@ namespace CyveVik
                 // query object is updated in place with the stripped address and parsed
                 // credentials.
                 string strFtpDirectory = clsFtpDirectoryInfoQry.strDirectory;
-                LANNEVELFtpUserInfo clsFtpUserInfo = new LANNEVELFtpUserInfo();
-                clsFtpUserInfo = clsFtpDirectoryInfoQry.clsFtpUserInfo;
+                LANNEVELFtpUserInfo clsFtpUserInfo = clsFtpDirectoryInfoQry.clsFtpUserInfo;
                 ParseServerFile(ref strFtpDirectory, ref clsFtpUserInfo);
                 clsFtpDirectoryInfoQry.strDirectory = strFtpDirectory;
                 clsFtpDirectoryInfoQry.clsFtpUserInfo = clsFtpUserInfo;
